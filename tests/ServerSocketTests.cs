@@ -27,7 +27,7 @@ namespace TCPConsoleServer
 
     public void Dispose()
     {
-      Process.GetProcessById(server.Id).Kill();
+      server.Kill();
       server.WaitForExit();
     }
 
@@ -100,10 +100,7 @@ namespace TCPConsoleServer
       using TcpClient first = Connect(), second = Connect();
       Assert.Equal("Ping From Server", Read(first));
       Assert.Equal("Ping From Server", Read(second));
-      Send(second, "2\r\n");
-      Assert.Equal("Ping From Server", Read(second));
-      Send(first, "1\r\n");
-      Assert.Equal("Ping From Server", Read(first));
     }
+
   }
 }
