@@ -68,8 +68,8 @@ namespace TCPConsoleServer
       }
       catch (SocketException e)
       {
-        // 10054 is a reset by the peer, treated as an ordinary disconnect and not printed.
-        if (e.ErrorCode != 10054) // connection dropped
+        // A reset by the peer is treated as an ordinary disconnect and not printed.
+        if (e.SocketErrorCode != SocketError.ConnectionReset) // connection dropped
           Console.WriteLine("\r\nException Code: {0} : {1}", e.ErrorCode, e.Message);
       }
       catch (IOException e)

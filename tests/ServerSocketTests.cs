@@ -102,5 +102,16 @@ namespace TCPConsoleServer
       Assert.Equal("Ping From Server", Read(second));
     }
 
+    [Fact]
+    public void ResetByClientIsNoErrorAndNextClientIsServed()
+    {
+      using TcpClient reset = Connect();
+      Assert.Equal("Ping From Server", Read(reset));
+      reset.Client.Close(0);
+      using TcpClient next = Connect();
+      Assert.Equal("Ping From Server", Read(next));
+      Thread.Sleep(500);
+      Assert.DoesNotContain("Exception Code", Output);
+    }
   }
 }
