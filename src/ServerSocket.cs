@@ -78,7 +78,8 @@ namespace TCPConsoleServer
       }
       finally
       {
-        socket.Shutdown(SocketShutdown.Both);
+        if (socket.Connected)
+          socket.Shutdown(SocketShutdown.Both);
         socket.Close();
       }
     }
