@@ -31,7 +31,7 @@ namespace TCPConsoleServer
         Socket socket = listenSocket.Accept();
         // Each accepted socket goes to the thread pool so the loop returns to Accept at once; the
         // worker owns and closes it.
-        ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessConnection), socket);
+        ThreadPool.QueueUserWorkItem(ProcessConnection, socket);
       }
     }
 
